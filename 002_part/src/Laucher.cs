@@ -38,7 +38,8 @@ struct VersionInfo { public int Size, Major, Minor, Build, Platform; [MarshalAs(
 [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)] struct StartupInfo { public int cb; public string reserved, desktop, title; public int x, y, width, height, xChars, yChars, fill, flags; public short show, reservedBytes; public IntPtr reservedData, input, output, error; }
 /// <summary>
 /// Serialised to instance.json; Started is the process start time in UTC ticks, which lets Owned
-/// tell the recorded server apart from a later process that reuses the same pid.
+/// tell the recorded server apart from a later process that reuses the same pid. A start time read
+/// by another process may differ from it by some milliseconds, so Owned accepts up to one second.
 /// </summary>
 sealed class InstanceState { public int Pid { get; set; } public long Started { get; set; } public int Port { get; set; } public string Id { get; set; } public string Root { get; set; } }
 
@@ -100,7 +101,7 @@ static class Launcher {
             // A crude size cap: once the file is over 1048576 bytes it is emptied, not rotated.
             if (File.Exists(Report) && new FileInfo(Report).Length > 1048576) File.WriteAllText(Report, "");
             // --data only opens the data folder in the shell; it skips the mutex and all checks.
-            if (Data) { Process.Start(new ProcessStartInfo { FileName = DataRoot, UseShellExecute = true }); return 0; }
+            if (Data) { Shell(DataRoot); return 0; }
             if (Quiet) return Execute();
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
@@ -139,7 +140,7 @@ static class Launcher {
                     // when those checks would fail.
                     if (Stop) { StopOwned(); return 0; }
                     CheckPlatform();
-                    if (Diagnose) { RunDiagnostics(); if (!Quiet) Process.Start(new ProcessStartInfo { FileName = Report, UseShellExecute = true }); return 0; }
+                    if (Diagnose) { RunDiagnostics(); if (!Quiet) Shell(Report); return 0; }
                     Start(); return 0;
                 } finally { if (acquired) mutex.ReleaseMutex(); }
             }
@@ -255,11 +256,12 @@ static class Launcher {
         try {
             var process = Process.GetProcessById(state.Pid);
             string executable = Path.Combine(state.Root, "runtime", "node.exe");
-            // A process counts as owned only if it is still running, its start ticks match, and
+            // A process counts as owned only if it is still running, its start ticks lie within one
+            // second of the recorded ones (Mono estimates them anew in each process), and
             // its main module is node.exe under the recorded root. Any exception, such as the pid
             // being gone or access denied, gives null. The caller disposes the process it
             // receives.
-            if (!process.HasExited && process.StartTime.ToUniversalTime().Ticks == state.Started && String.Equals(process.MainModule.FileName, executable, StringComparison.OrdinalIgnoreCase)) return process;
+            if (!process.HasExited && Math.Abs(process.StartTime.ToUniversalTime().Ticks - state.Started) < TimeSpan.TicksPerSecond && String.Equals(process.MainModule.FileName, executable, StringComparison.OrdinalIgnoreCase)) return process;
             process.Dispose();
         } catch { }
         return null;
@@ -338,7 +340,12 @@ static class Launcher {
     /// <summary>
     /// --open forces the browser even with --quiet or --no-browser.
     /// </summary>
-    static void Open(int port) { if (ForceBrowser || (!NoBrowser && !Quiet)) { Progress("工作台已就绪，正在打开…"); Process.Start(new ProcessStartInfo { FileName = "http://127.0.0.1:" + port + "/wechat", UseShellExecute = true }); } }
+    static void Open(int port) { if (ForceBrowser || (!NoBrowser && !Quiet)) { Progress("工作台已就绪，正在打开…"); Shell("http://127.0.0.1:" + port + "/wechat"); } }
+    /// <summary>
+    /// Opens a URL, folder or file in the shell; on Unix through xdg-open, because Mono's shell
+    /// execute does not reach it.
+    /// </summary>
+    static void Shell(string target) { if (Environment.OSVersion.Platform == PlatformID.Unix) Process.Start(new ProcessStartInfo("xdg-open", Quote(target)) { UseShellExecute = false }); else Process.Start(new ProcessStartInfo { FileName = target, UseShellExecute = true }); }
     static void StopOwned() {
         Progress("正在安全停止接手器…"); InstanceState state = ReadState();
         using (Process process = Owned(state)) {
@@ -350,8 +357,10 @@ static class Launcher {
             var request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + state.Port + "/api/shutdown"); request.Proxy = null; request.Method = "POST"; request.ContentType = "application/json"; request.Timeout = 5000; request.Headers["Origin"] = "http://127.0.0.1:" + state.Port; request.ContentLength = 2;
             using (Stream stream = request.GetRequestStream()) { byte[] data = Encoding.UTF8.GetBytes("{}"); stream.Write(data, 0, data.Length); }
             using (request.GetResponse()) { }
-            // Waits up to 60 s for the server to exit on its own.
-            if (!process.WaitForExit(60000)) throw new Exception("接手器仍在等待任务安全结束。请稍后再停止或安装，避免中断业务。");
+            // Polls up to 60 s for the server to exit on its own; WaitForExit does not wait under
+            // Mono for a process that is not its own child.
+            for (int i = 0; i < 240 && !process.HasExited; i++) Thread.Sleep(250);
+            if (!process.HasExited) throw new Exception("接手器仍在等待任务安全结束。请稍后再停止或安装，避免中断业务。");
             Log("Stopped owned instance " + state.Pid);
         }
     }
