@@ -43,8 +43,8 @@ public sealed class LauncherTests : IDisposable
     {
         // Every server that a test started, also one that a later start left unrecorded.
         string log = Path.Combine(data, "logs", "launcher.log");
-        foreach (Match ready in Regex.Matches(File.Exists(log) ? Log : "", @"Ready pid=(\d+)"))
-            if (Alive(int.Parse(ready.Groups[1].Value))) Process.GetProcessById(int.Parse(ready.Groups[1].Value)).Kill();
+        foreach (int pid in Regex.Matches(File.Exists(log) ? Log : "", @"Ready pid=(\d+)").Select(ready => int.Parse(ready.Groups[1].Value)))
+            if (Alive(pid)) Process.GetProcessById(pid).Kill();
         Directory.Delete(data, true);
     }
 
