@@ -11,10 +11,13 @@ public sealed class LauncherTests : IDisposable
     readonly string data = Directory.CreateTempSubdirectory("launcher-").FullName;
     readonly Dictionary<string, string> environment = new();
     string launcher = Programs.Launcher;
+    const string Page = "http://127.0.0.1:3418/wechat";
     string Opened => Path.Combine(data, "opened.txt");
-    string Log => File.ReadAllText(Path.Combine(data, "logs", "launcher.log"));
+    string LogFile => Path.Combine(data, "logs", "launcher.log");
+    string Log => File.ReadAllText(LogFile);
     string Diagnostic => File.ReadAllText(Path.Combine(data, "logs", "diagnostic.txt"));
-    int ServerPid => JsonDocument.Parse(File.ReadAllText(Path.Combine(data, "instance.json"))).RootElement.GetProperty("Pid").GetInt32();
+    JsonElement State => JsonDocument.Parse(File.ReadAllText(Path.Combine(data, "instance.json"))).RootElement;
+    int ServerPid => State.GetProperty("Pid").GetInt32();
 
     public LauncherTests() => environment["XDG_OPEN_LOG"] = Opened;
 
@@ -34,7 +37,7 @@ public sealed class LauncherTests : IDisposable
     string ScratchRoot()
     {
         string root = Directory.CreateDirectory(Path.Combine(data, "root")).FullName;
-        foreach (string name in new[] { "WeChatReceiver.exe", "WeChatReceiver.exe.config" }) File.Copy(Path.Combine(Path.GetDirectoryName(Programs.Launcher)!, name), Path.Combine(root, name));
+        foreach (string name in new[] { "WeChatReceiver.exe", "WeChatReceiver.exe.config" }) File.Copy(Path.Combine(Programs.Folder, name), Path.Combine(root, name));
         launcher = Path.Combine(root, "WeChatReceiver.exe");
         return root;
     }
@@ -42,8 +45,7 @@ public sealed class LauncherTests : IDisposable
     public void Dispose()
     {
         // Every server that a test started, also one that a later start left unrecorded.
-        string log = Path.Combine(data, "logs", "launcher.log");
-        foreach (int pid in Regex.Matches(File.Exists(log) ? Log : "", @"Ready pid=(\d+)").Select(ready => int.Parse(ready.Groups[1].Value)))
+        foreach (int pid in Regex.Matches(File.Exists(LogFile) ? Log : "", @"Ready pid=(\d+)").Select(ready => int.Parse(ready.Groups[1].Value)))
             if (Alive(pid)) Process.GetProcessById(pid).Kill();
         Directory.Delete(data, true);
     }
@@ -52,7 +54,7 @@ public sealed class LauncherTests : IDisposable
     public async Task QuietStartServesTheRecordedInstance()
     {
         Assert.Equal(0, Launch());
-        var state = JsonDocument.Parse(File.ReadAllText(Path.Combine(data, "instance.json"))).RootElement;
+        var state = State;
         Assert.Contains($"Ready pid={state.GetProperty("Pid").GetInt32()} port=3418", Log);
         using var http = new HttpClient();
         Assert.Contains($"\"instanceId\":\"{state.GetProperty("Id").GetString()}\"", await http.GetStringAsync("http://127.0.0.1:3418/api/health"));
@@ -88,7 +90,7 @@ public sealed class LauncherTests : IDisposable
         Assert.Equal(0, Launch());
         Assert.Equal(0, Launch("--open"));
         Assert.Contains("Reused existing instance " + ServerPid, Log);
-        Assert.Equal(["http://127.0.0.1:3418/wechat"], OpenedTargets("http://127.0.0.1:3418/wechat"));
+        Assert.Equal([Page], OpenedTargets(Page));
     }
 
     [Fact]
@@ -108,7 +110,7 @@ public sealed class LauncherTests : IDisposable
     {
         Assert.Equal(0, LaunchWindowed());
         Assert.Contains("Ready pid=" + ServerPid, Log);
-        Assert.Equal(["http://127.0.0.1:3418/wechat"], OpenedTargets("http://127.0.0.1:3418/wechat"));
+        Assert.Equal([Page], OpenedTargets(Page));
     }
 
     [Fact]
@@ -137,7 +139,7 @@ public sealed class LauncherTests : IDisposable
     [Fact]
     public void UpdateLockRefusesALiveUpdateButItsOwnJobAndDropsAStaleOne()
     {
-        string node = Path.Combine(Path.GetDirectoryName(Programs.Launcher)!, "runtime", "node.exe"), job = Path.Combine(data, "job"), lockFile = Path.Combine(data, "update.lock.json");
+        string node = Path.Combine(Programs.Folder, "runtime", "node.exe"), job = Path.Combine(data, "job"), lockFile = Path.Combine(data, "update.lock.json");
         using var updater = Process.Start(node, "-e \"setTimeout(() => {}, 60000)\"");
         try
         {
@@ -157,13 +159,13 @@ public sealed class LauncherTests : IDisposable
     {
         Assert.Equal(0, LaunchWindowed("--no-browser"));
         Assert.Equal(0, Launch("--no-browser", "--open"));
-        Assert.Equal(["http://127.0.0.1:3418/wechat"], OpenedTargets("http://127.0.0.1:3418/wechat"));
+        Assert.Equal([Page], OpenedTargets(Page));
     }
 
     [Fact]
     public void DiagnoseRejectsAChangedFileAndAPathOutsideTheFolder()
     {
-        string root = ScratchRoot(), program = Path.GetDirectoryName(Programs.Launcher)!;
+        string root = ScratchRoot(), program = Programs.Folder;
         Directory.CreateDirectory(Path.Combine(root, "runtime", "python", "Lib"));
         foreach (string file in new[] { "runtime/node.exe", "runtime/python/python.exe", "runtime/python/Lib/sitecustomize.py", "server.mjs" }) File.CreateSymbolicLink(Path.Combine(root, file), Path.Combine(program, file));
         string hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("changed")));

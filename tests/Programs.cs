@@ -6,7 +6,8 @@ static class Programs
 {
     public static readonly string Repo = FindRepo(AppContext.BaseDirectory);
     public static readonly string Notifier = Path.Combine(Repo, "001_part", "bin", "Debug", "net48", "WeChatNotify.exe");
-    public static readonly string Launcher = Path.Combine(Repo, "002_part", "bin", "Debug", "net48", "WeChatReceiver.exe");
+    public static readonly string Folder = Path.Combine(Repo, "002_part", "bin", "Debug", "net48");
+    public static readonly string Launcher = Path.Combine(Folder, "WeChatReceiver.exe");
 
     static string FindRepo(string folder) => File.Exists(Path.Combine(folder, "build.sh")) ? folder : FindRepo(Path.GetDirectoryName(folder.TrimEnd('/'))!);
 
