@@ -34,7 +34,10 @@ internal class WeChatNotify
                 icon.Visible = false;
                 Application.ExitThread();
             };
-            icon.ShowBalloonTip(8000);
+            // An empty text is refused by ShowBalloonTip; the balloon then stays unshown.
+            if (args[1].Length > 0) {
+                icon.ShowBalloonTip(8000);
+            }
             timer.Start();
             Application.Run();
             // An unshown balloon gives exit code 3; otherwise the code stays 0.
