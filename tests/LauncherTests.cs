@@ -15,7 +15,8 @@ public sealed class LauncherTests : IDisposable
     string Opened => Path.Combine(data, "opened.txt");
     string LogFile => Path.Combine(data, "logs", "launcher.log");
     string Log => File.ReadAllText(LogFile);
-    string Diagnostic => File.ReadAllText(Path.Combine(data, "logs", "diagnostic.txt"));
+    string Report => Path.Combine(data, "logs", "diagnostic.txt");
+    string Diagnostic => File.ReadAllText(Report);
     JsonElement State => JsonDocument.Parse(File.ReadAllText(Path.Combine(data, "instance.json"))).RootElement;
     int ServerPid => State.GetProperty("Pid").GetInt32();
 
@@ -123,9 +124,8 @@ public sealed class LauncherTests : IDisposable
     [Fact]
     public void WindowedDiagnoseOpensItsReport()
     {
-        string report = Path.Combine(data, "logs", "diagnostic.txt");
         Assert.Equal(0, LaunchWindowed("--diagnose"));
-        Assert.Equal([report], OpenedTargets(report));
+        Assert.Equal([Report], OpenedTargets(Report));
         Assert.Contains("RESULT PASS", Diagnostic);
     }
 
