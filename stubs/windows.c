@@ -1,6 +1,6 @@
 /*
  * Stand-in for the Windows host (ntdll.dll and kernel32.dll): the four functions that the launcher
- * imports, with the struct layouts that Laucher.cs declares. It stands for Windows 10.0 build 19045
+ * imports, with the struct layouts that Launcher.cs declares. It stands for Windows 10.0 build 19045
  * on x64; WINDOWS_VERSION (such as 6.1.7601) and WINDOWS_MACHINE (such as 0xAA64) name another.
  * stubs/layout builds it and maps both DLL names to it in WeChatReceiver.exe.config.
  */
