@@ -44,7 +44,6 @@ internal class WeChatNotify
             if (!shown) {
                 Environment.ExitCode = 3;
             }
-            return;
         }
     }
 }

@@ -105,12 +105,10 @@ static class Launcher {
             if (Quiet) return Execute();
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Action<string> progress = null;
             using (var view = new StartupView()) {
                 // Execute runs on a pool thread, so status text is marshalled to the UI thread
                 // with BeginInvoke; updates are dropped once the view is disposed.
-                progress = s => { if (!view.IsDisposed) view.BeginInvoke(new Action(() => view.UpdateStatus(s))); };
-                Progress = progress;
+                Progress = s => { if (!view.IsDisposed) view.BeginInvoke(new Action(() => view.UpdateStatus(s))); };
                 int result = 1;
                 // Work starts only after the form is shown. Execute's exit code is stored in
                 // result, and Main returns it after Application.Run ends; it stays 1 if Execute
@@ -375,6 +373,6 @@ static class Launcher {
         foreach (string line in File.ReadAllLines(manifest)) { if (String.IsNullOrWhiteSpace(line)) continue; string relative = line.Substring(66); string full = Path.GetFullPath(Path.Combine(Root, relative)); if (!full.StartsWith(Root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new Exception("校验清单路径无效"); using (SHA256 sha = SHA256.Create()) using (FileStream stream = File.OpenRead(full)) { string actual = BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", ""); if (!String.Equals(actual, line.Substring(0, 64), StringComparison.OrdinalIgnoreCase)) throw new Exception("程序文件校验失败：" + relative); } count++; }
         // After the hashes pass, the runtime checks run as well, then the report notes whether an
         // owned server is running.
-        Log("Integrity OK: " + count + " files"); CheckRuntimes(); using (Process o = Owned(ReadState())) Log("Owned server running: " + (o != null)); Log("RESULT PASS — 环境检查通过；未测试微信登录、收发、AI 服务或多账号长期运行。");
+        Log("Integrity OK: " + count + " files"); CheckRuntimes(); using (Process owned = Owned(ReadState())) Log("Owned server running: " + (owned != null)); Log("RESULT PASS — 环境检查通过；未测试微信登录、收发、AI 服务或多账号长期运行。");
     }
 }

@@ -5,7 +5,6 @@
  */
 using System.Collections.Generic;
 using System.Drawing;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 internal sealed class StartupView : Form
@@ -54,4 +53,4 @@ internal sealed class StartupView : Form
 /// <summary>
 /// Counters stays null until some code assigns it.
 /// </summary>
-internal class CounterStore { internal static System.Collections.Generic.Dictionary<string,int> Counters; }
+internal class CounterStore { internal static Dictionary<string, int> Counters; }
